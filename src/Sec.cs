@@ -101,3 +101,18 @@ internal static class Sec
         catch { return null; }
     }
 }
+
+// ============ 浏览器加固（盘内查看等内嵌页面） ============
+internal static class WvSec
+{
+    // 与主界面 OnLoad 一致：关开发者工具、状态栏、右键菜单、自动填充、密码保存、双指缩放
+    public static void HardenBrowser(CoreWebView2Settings s)
+    {
+        s.AreDevToolsEnabled = false;
+        s.IsStatusBarEnabled = false;
+        s.AreDefaultContextMenusEnabled = false;
+        s.IsGeneralAutofillEnabled = false;
+        s.IsPasswordAutosaveEnabled = false;
+        s.IsPinchZoomEnabled = false;
+    }
+}
