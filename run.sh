@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Starts the stand-ins from stubs/ on 127.0.0.1, then the program pointed at them
+# (under Xvfb when there is no display). Stopping the program stops the stand-ins.
+set -e
+cd "$(dirname "$0")"
+dotnet build src -nologo -v:q
+python3 stubs/pksite/pksite.py --port 8790 --code 12345 --account demo01:pass123 --account demo02:pass456:mfa=246810 &
+pids=$!
+trap 'kill $pids 2>/dev/null' EXIT
+export MONO_IOMAP=all
+if [ -n "${DISPLAY:-}" ]; then mono src/bin/Debug/net48/JND28Tool.exe; else xvfb-run -a mono src/bin/Debug/net48/JND28Tool.exe; fi
