@@ -22,6 +22,7 @@ using System.Windows.Forms;
 static class Updater {
     const string VerUrl      = "https://updates.example/update/version.json";
     const string RollbackApi = "https://updates.example/api/rollback";
+    // 环境变量 JND28_UPDATE_URL / JND28_ROLLBACK_URL 可改指（默认官方地址）
     /// <summary>
     /// Kept in the base directory, so the pin survives the executable swap; it holds a single
     /// version string.
@@ -49,7 +50,7 @@ static class Updater {
                 http.DefaultRequestHeaders.Add("User-Agent", "AuroraPC28/" + Cfg.Ver);
                 // The ticks value changes on every call, so caches along the way cannot serve an
                 // old manifest.
-                string json = await http.GetStringAsync(VerUrl + "?t=" + DateTime.Now.Ticks);
+                string json = await http.GetStringAsync((Environment.GetEnvironmentVariable("JND28_UPDATE_URL") ?? VerUrl) + "?t=" + DateTime.Now.Ticks);
                 // Fields are taken by regex, not by a JSON parser, so the first match of each key
                 // wins. A hash that is not exactly 64 hex digits, or a signature with other
                 // characters, fails to match and is rejected below.
@@ -105,7 +106,7 @@ static class Updater {
                 http.DefaultRequestHeaders.Add("User-Agent", "AuroraPC28/" + Cfg.Ver);
                 // Uses the same cache-busting ticks as the manifest check, plus an action
                 // parameter.
-                string json = await http.GetStringAsync(RollbackApi + "?action=status&t=" + DateTime.Now.Ticks);
+                string json = await http.GetStringAsync((Environment.GetEnvironmentVariable("JND28_ROLLBACK_URL") ?? RollbackApi) + "?action=status&t=" + DateTime.Now.Ticks);
                 // 解析平铺数组 [{"version":"..","url":"..","sha256":"..","sig":".."}, ...]（最新在末尾）
                 List<string> vs = new List<string>(), us = new List<string>(), chs = new List<string>(), sigs = new List<string>();
                 // Keys must appear in exactly this order with no extra fields; entries of any

@@ -240,7 +240,7 @@ internal static class UiFix
 // ==========================================================================
 internal static class CloudApi
 {
-    public const string URL = "https://account-service.example/api/account";
+    public const string URL = "https://account-service.example/api/account";   // 环境变量 JND28_ACCOUNT_URL 可改指
 
     // POST(JSON 字符串) -> 返回响应体文本（忽略 HTTP 状态码，便于解析 {ok:false,error}）
     public static string Post(string json)
@@ -254,7 +254,7 @@ internal static class CloudApi
             StringContent sc = new StringContent(json, Encoding.UTF8, "application/json");
             // Blocks on Result, so a timeout or network failure reaches the caller as an
             // exception; the status code is not checked, so error bodies are returned as text.
-            HttpResponseMessage wr = hc.PostAsync(URL, sc).Result;
+            HttpResponseMessage wr = hc.PostAsync(Environment.GetEnvironmentVariable("JND28_ACCOUNT_URL") ?? URL, sc).Result;
             return wr.Content.ReadAsStringAsync().Result;
         }
     }
