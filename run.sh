@@ -10,6 +10,9 @@ python3 stubs/account/account_service.py --port 8791 &
 pids="$pids $!"
 python3 stubs/update/update_service.py --port 8792 --dir "${JND28_PACKAGES:-$(mktemp -d)}" &
 pids="$pids $!"
+python3 stubs/history/history_source.py --port 8793 &
+pids="$pids $!"
+export JND28_HISTORY_URL=http://127.0.0.1:8793/jnd/new666.php
 export JND28_ACCOUNT_URL=http://127.0.0.1:8791/api/account
 export JND28_UPDATE_URL=http://127.0.0.1:8792/update/version.json
 export JND28_ROLLBACK_URL=http://127.0.0.1:8792/api/rollback

@@ -22,7 +22,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 class MainForm : Form
 {
-    // 历史开奖数据源
+    // 历史开奖数据源（环境变量 JND28_HISTORY_URL 可改指）
     const string EXT_SOURCE = "http://203.0.113.10:6699/jnd/new666.php";
     // 共享 HttpClient，避免每次 new
     static readonly System.Net.Http.HttpClient _http = new System.Net.Http.HttpClient();
@@ -941,7 +941,7 @@ class MainForm : Form
                 form.Add("table_page", page.ToString());
                 using (System.Net.Http.FormUrlEncodedContent content = new System.Net.Http.FormUrlEncodedContent(form))
                 {
-                    var _resp = await _http.PostAsync(EXT_SOURCE, content);
+                    var _resp = await _http.PostAsync(Environment.GetEnvironmentVariable("JND28_HISTORY_URL") ?? EXT_SOURCE, content);
                     // A non-success status throws and becomes an ok:false reply with the exception
                     // text.
                     _resp.EnsureSuccessStatusCode();

@@ -17,7 +17,7 @@ public class SiteFixture : IDisposable
         Proc = Kit.Stub("pksite/pksite.py", "--port " + Port + " --code 12345 --account demo01:pass123 --account demo02:pass456:mfa=246810 --account demo03:pass789 --interval 8 --seal 2");
     }
     public string Nav => "127.0.0.1:" + Port;
-    public void Dispose() { Kit.Stop(Proc); }
+    public virtual void Dispose() { Kit.Stop(Proc); }
 
     /// <summary>Waits until the current draw takes bets for at least two more seconds.</summary>
     internal static void WaitOpen(PkSession s)
@@ -40,7 +40,7 @@ public class PankouTests : IClassFixture<SiteFixture>, IDisposable
     {
         _site = site;
         Kit.CleanBaseDir();
-        PkHub.Sessions.Clear(); PkHub.ActiveAccount = null;
+        PkHub.Sessions.Clear(); PkHub.ActiveAccount = null; PkHub.InfoDirty = false;
         Kit.Set(typeof(PkHub), "_allowBetInit", false);
         Kit.CloseBoxes();
         lock (Kit.Boxes) Kit.Boxes.Clear();

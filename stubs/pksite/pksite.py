@@ -93,6 +93,7 @@ class Site(BaseHTTPRequestHandler):
         self.send_response(code)
         self.send_header("Content-Type", "text/html; charset=utf-8" if html is not None else "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(body)))
+        self.send_header("Connection", "close")
         for k, v in headers: self.send_header(k, v)
         self.end_headers()
         self.wfile.write(body)
