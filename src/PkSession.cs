@@ -16,7 +16,8 @@
  *   GET  {route}/api/rebates               → rebates: {row: [A, B, C, D, 单注上限, 单期限额]}
  *   GET  {route}/api/draw?lt=LT            → draw, closeTs (ms), sealLead (s)
  *   POST {route}/api/bet  lt, pan, draw, items "KEY:amount;KEY:amount" → ok, msg
- * Bets time out after 8 s, everything else after 15 s (TaskCanceledException either way).
+ * A bet (its draw lookup and the bet itself) times out after 8 s, everything else after 15 s
+ * (TaskCanceledException either way).
  */
 using System;
 using System.Collections;
@@ -62,10 +63,10 @@ internal class PkSession
     }
 
     // 会员接口：会话失效或失败即抛出盘口原因
-    Dictionary<string, object> Api(string path, Dictionary<string, string> form = null)
+    Dictionary<string, object> Api(string path, Dictionary<string, string> form = null, int timeoutMs = 15000)
     {
         if (Route == null) throw new Exception("请先盘口登录");
-        var j = Call(Route + path, form);
+        var j = Call(Route + path, form, timeoutMs);
         if (!IsOk(j)) throw new Exception(Has(j, "expired") ? "会话已失效，请重新登录" : Str(j, "msg"));
         return j;
     }
@@ -75,15 +76,17 @@ internal class PkSession
     static string Str(Dictionary<string, object> j, string k) { return j != null && j.ContainsKey(k) && j[k] != null ? Convert.ToString(j[k], CultureInfo.InvariantCulture) : ""; }
     static int Int(Dictionary<string, object> j, string k) { int v; int.TryParse(Str(j, k), out v); return v; }
 
+    static string[] Cells(object o)
+    {
+        var cells = new List<string>();
+        foreach (object c in (IEnumerable)o) cells.Add(Convert.ToString(c, CultureInfo.InvariantCulture));
+        return cells.ToArray();
+    }
+
     static List<string[]> Rows(object o)
     {
         var rows = new List<string[]>();
-        foreach (object r in (IEnumerable)o)
-        {
-            var cells = new List<string>();
-            foreach (object c in (IEnumerable)r) cells.Add(Convert.ToString(c, CultureInfo.InvariantCulture));
-            rows.Add(cells.ToArray());
-        }
+        foreach (object r in (IEnumerable)o) rows.Add(Cells(r));
         return rows;
     }
 
@@ -112,7 +115,7 @@ internal class PkSession
     public int SpeedTest(string route)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        try { return IsOk(Call(route + "/api/ping", null, 5000)) ? (int)sw.ElapsedMilliseconds : -1; }
+        try { return IsOk(Call(route + "/api/ping", null)) ? (int)sw.ElapsedMilliseconds : -1; }
         catch { return -1; }
     }
 
@@ -167,18 +170,14 @@ internal class PkSession
     public void LoadRebates()
     {
         var d = new Dictionary<string, string[]>();
-        foreach (var kv in (Dictionary<string, object>)Api("/api/rebates")["rebates"])
-        {
-            var cells = new List<string>();
-            foreach (object c in (IEnumerable)kv.Value) cells.Add(Convert.ToString(c, CultureInfo.InvariantCulture));
-            d[kv.Key] = cells.ToArray();
-        }
+        foreach (var kv in (Dictionary<string, object>)Api("/api/rebates")["rebates"]) d[kv.Key] = Cells(kv.Value);
         Rebates = d;
     }
 
-    public void RefreshClose(string lt)
+    public void RefreshClose(string lt) { RefreshClose(lt, 15000); }
+    void RefreshClose(string lt, int timeoutMs)
     {
-        var j = Api("/api/draw?lt=" + Uri.EscapeDataString(lt));
+        var j = Api("/api/draw?lt=" + Uri.EscapeDataString(lt), null, timeoutMs);
         CloseDraw = Str(j, "draw"); SealLead = Int(j, "sealLead");
         long ts; long.TryParse(Str(j, "closeTs"), out ts); CloseTs = ts;
     }
@@ -186,7 +185,7 @@ internal class PkSession
     /// <summary>当前期下注：每个 key 一注（unit，或按 amounts 逐注）；返回 {"ok":…,"msg":…}</summary>
     public string PlaceRealBet(string lt, string pan, string[] keys, string[] names, decimal unit, decimal[] amounts)
     {
-        RefreshClose(lt);
+        RefreshClose(lt, 8000);
         var items = new StringBuilder();
         for (int i = 0; i < keys.Length; i++)
         {

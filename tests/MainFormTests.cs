@@ -190,6 +190,26 @@ public class MainFormTests : IClassFixture<MainFixture>, IDisposable
     }
 
     [Fact]
+    public void Bet_TimesOutAfter8Seconds_AndCountsForTheAccount()
+    {
+        Open();
+        var stall = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);   // accepts, never answers
+        stall.Start();
+        try
+        {
+            var s = new PkSession { Account = "slow01", Route = "http://" + stall.LocalEndpoint };
+            PkHub.SetLogin(s, "站点1");
+            PkHub.Active.Pw = "pw";
+            var sw = Stopwatch.StartNew();
+            Send("{\"__pkBet\":28,\"lt\":\"JND282\",\"pan\":\"A\",\"keys\":\"DX1\",\"names\":\"大\",\"unit\":10,\"acct\":\"slow01\"}");
+            Assert.Contains("盘口响应超时（8秒无响应）", Reply("{\"__pkBet\":28,", 0, 20000));
+            Assert.InRange(sw.ElapsedMilliseconds, 7500, 12000);
+            Assert.Equal(1, PkHub.Active.BetTimeoutStreak);
+        }
+        finally { stall.Stop(); }
+    }
+
+    [Fact]
     public void OpenBetsAndReconciliation()
     {
         Open();
