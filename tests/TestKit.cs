@@ -16,6 +16,14 @@ static class Kit
 {
     public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(Kit).Assembly.CodeBase).LocalPath), "../../../.."));
 
+    // No test reaches the program's built-in outside addresses: until a fixture points a setting at
+    // its stand-in, it points at a closed port on this machine.
+    static Kit()
+    {
+        foreach (string v in new[] { "JND28_ACCOUNT_URL", "JND28_UPDATE_URL", "JND28_ROLLBACK_URL", "JND28_HISTORY_URL" })
+            if (Environment.GetEnvironmentVariable(v) == null) Environment.SetEnvironmentVariable(v, "http://127.0.0.1:9/closed");
+    }
+
     /// <summary>Pumps the UI until cond holds; fails after ms.</summary>
     public static void Until(Func<bool> cond, int ms = 15000, string what = "condition")
     {
