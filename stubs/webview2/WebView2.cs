@@ -23,13 +23,11 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) { AdditionalBrowserArguments = additionalBrowserArguments; }
-        public string AdditionalBrowserArguments { get; set; }
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) { }
     }
 
     public class CoreWebView2Environment
     {
-        public string BrowserVersionString { get { return "stand-in (no browser runtime)"; } }
         public static string GetAvailableBrowserVersionString(string browserExecutableFolder = null) { return "stand-in (no browser runtime)"; }
         public static string GetAvailableBrowserVersionString(string browserExecutableFolder, CoreWebView2EnvironmentOptions options) { return "stand-in (no browser runtime)"; }
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
@@ -40,7 +38,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
     public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive, FrameRenderProcessExited }
-    public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect = 12, ConnectionAborted = 9, OperationCanceled = 14, Found = 17 }
+    public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect = 12 }
 
     public class CoreWebView2Settings
     {
@@ -78,10 +76,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool ok, CoreWebView2WebErrorStatus st, int code) { IsSuccess = ok; WebErrorStatus = st; HttpStatusCode = code; }
+        internal CoreWebView2NavigationCompletedEventArgs(bool ok, CoreWebView2WebErrorStatus st) { IsSuccess = ok; WebErrorStatus = st; }
         public bool IsSuccess { get; }
         public CoreWebView2WebErrorStatus WebErrorStatus { get; }
-        public int HttpStatusCode { get; }
     }
 
     public class CoreWebView2ProcessFailedEventArgs : EventArgs
@@ -157,7 +154,7 @@ namespace Microsoft.Web.WebView2.Core
                 catch { err = CoreWebView2WebErrorStatus.CannotConnect; }
             }
             Show(uri, ok ? "加载成功 " + code : "加载失败 " + (code > 0 ? code.ToString() : err.ToString()));
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok, ok ? CoreWebView2WebErrorStatus.Unknown : err, code));
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok, ok ? CoreWebView2WebErrorStatus.Unknown : err));
         }
 
         void Show(string uri, string outcome) { Outcome = outcome; _host.Text = uri + "\r\n" + outcome; _host.Invalidate(); }
