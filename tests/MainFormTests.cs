@@ -87,6 +87,32 @@ public class MainFormTests : IClassFixture<MainFixture>, IDisposable
         Assert.True(a.Handled);
     }
 
+    // The page's own script under Node with a bare document; what it posts at load and on 查询 is
+    // handed to MainForm as WebView2 hands it (WebMessageAsJson is the JSON of the posted value).
+    [Fact]
+    public void PageScript_ItsLoadAndHistoryMessagesAreAnswered()
+    {
+        string js = Path.Combine(_fx.UiDir, "page-test.js");
+        File.WriteAllText(js, @"
+const html = require('fs').readFileSync(process.argv[2], 'utf8'), els = {}, posted = [];
+global.document = { getElementById: id => els[id] || (els[id] = { value: '' }) };
+global.localStorage = { getItem: () => null, setItem: () => {} };
+global.window = { addEventListener: () => {}, chrome: { webview: { postMessage: v => posted.push(JSON.stringify(v)), addEventListener: () => {} } } };
+eval(html.split('<script>')[1].split('</script>')[0]);
+els.btnHist.onclick();
+console.log(posted.join('\n'));");
+        var p = Process.Start(new ProcessStartInfo("node", "\"" + js + "\" \"" + Path.Combine(_fx.UiDir, "index.html") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        string[] sent = p.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(4, sent.Length);
+
+        Open();
+        foreach (string m in sent) Send(m);
+        Assert.Contains("\"build\":", Reply("{\"__pkBuild\":1,"));
+        Assert.Contains("\"loggedIn\":false", Reply("{\"__pkState\":2,"));
+        Assert.Contains("\"loggedIn\":false", Reply("{\"__pkInfo\":3,"));
+        Assert.Contains("\"ok\":true", Reply("{\"__history\":4,"));
+    }
+
     [Fact]
     public void HistoryRequest_RowsFromTheSource_AndMalformedDateRefused()
     {
