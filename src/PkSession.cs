@@ -174,8 +174,7 @@ internal class PkSession
         Rebates = d;
     }
 
-    public void RefreshClose(string lt) { RefreshClose(lt, 15000); }
-    void RefreshClose(string lt, int timeoutMs)
+    public void RefreshClose(string lt, int timeoutMs = 15000)
     {
         var j = Api("/api/draw?lt=" + Uri.EscapeDataString(lt), null, timeoutMs);
         CloseDraw = Str(j, "draw"); SealLead = Int(j, "sealLead");
