@@ -41,11 +41,12 @@ public class MainFormTests : IClassFixture<MainFixture>, IDisposable
         Kit.CloseBoxes();
         lock (Kit.Boxes) Kit.Boxes.Clear();
     }
-    public void Dispose() { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose(); }
+    public void Dispose() { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) { Kit.StopTimers(f); f.Dispose(); } }
 
     void Open(double daysLeft = 30)
     {
         _f = new MainForm(_fx.UiDir, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + (long)(daysLeft * 86400000));
+        Kit.StopTimers(_f);
         _f.Show();
         _wv = Kit.Get<WebView2>(_f, "_wv");
         Kit.Until(() => _wv.CoreWebView2 != null && _wv.Text.Contains("加载"), 10000, "page load");

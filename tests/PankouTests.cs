@@ -45,7 +45,7 @@ public class PankouTests : IClassFixture<SiteFixture>, IDisposable
         Kit.CloseBoxes();
         lock (Kit.Boxes) Kit.Boxes.Clear();
     }
-    public void Dispose() { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose(); }
+    public void Dispose() { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) { Kit.StopTimers(f); f.Dispose(); } }
 
     static string Status(PankouForm f) { return Kit.Get<Label>(f, "_status").Text; }
     static ListView List(PankouForm f, string name) { return Kit.Get<ListView>(f, name); }
@@ -53,6 +53,7 @@ public class PankouTests : IClassFixture<SiteFixture>, IDisposable
     PankouForm Open()
     {
         var f = new PankouForm(Env);
+        Kit.StopTimers(f);
         f.Show();
         Kit.Until(() => f.IsHandleCreated);
         return f;

@@ -22,6 +22,15 @@ static class Kit
     {
         foreach (string v in new[] { "JND28_ACCOUNT_URL", "JND28_UPDATE_URL", "JND28_ROLLBACK_URL", "JND28_HISTORY_URL" })
             if (Environment.GetEnvironmentVariable(v) == null) Environment.SetEnvironmentVariable(v, "http://127.0.0.1:9/closed");
+        // The account watchdog never starts by itself (StartWatchdog sees a timer); tests call WdogTick.
+        Set(typeof(PkHub), "_wdog", new System.Threading.Timer(_ => { }));
+    }
+
+    /// <summary>Stops a window's own timers, which outlive Dispose; tests call the ticks they need.</summary>
+    public static void StopTimers(Form f)
+    {
+        foreach (var fi in f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(x => x.FieldType == typeof(System.Windows.Forms.Timer)))
+            ((System.Windows.Forms.Timer)fi.GetValue(f))?.Stop();
     }
 
     /// <summary>Pumps the UI until cond holds; fails after ms.</summary>
