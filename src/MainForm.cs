@@ -154,10 +154,10 @@ class MainForm : Form
     }
 
     /// <summary>
-    /// Escapes only backslashes and double quotes, and wraps the result in quotes; null becomes ""
-    /// (an empty JSON string). Example: a"b becomes "a\"b".
+    /// Escapes through CloudApi.Escape and wraps the result in quotes; null becomes "" (an empty
+    /// JSON string). Example: a"b becomes "a\"b".
     /// </summary>
-    static string JsonStr(string s) { return "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
+    static string JsonStr(string s) { return "\"" + CloudApi.Escape(s) + "\""; }
     // 账号信息消息体（余额/今日/未结/提示）
     static string BuildPkInfoBody(int iid, PkEntry en, string accountsJson)
     {

@@ -2,9 +2,10 @@
  * Shows a logged-in session's route in a maximized WebView2 window with a zoom toolbar, after
  * copying the session's cookies into the browser so the site sees the existing login. The
  * constructor wires everything: the Shown handler starts the browser on the shared environment,
- * hardens its settings, seeds the cookies and only then navigates. A one-minute timer suspends the
- * page once ten minutes pass with no activity. Navigation, zoom clicks and window activation
- * refresh the activity time, and activation also resumes a suspended page.
+ * hardens its settings, seeds the cookies and only then navigates. A one-minute timer hides and
+ * suspends the page once ten minutes pass with no activity. Navigation, zoom clicks and window
+ * activation refresh the activity time, and activation or a click on the window also shows and
+ * resumes a suspended page.
  */
 using System;
 using System.IO;
@@ -57,8 +58,8 @@ internal class PanViewForm : Form
         btnFit.Top = 4; btnFit.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         bar.Controls.Add(lbl); bar.Controls.Add(btnOut); bar.Controls.Add(btnIn); bar.Controls.Add(btnFit);
         // Right-anchored buttons are placed from the bar's width on every layout pass: with a
-        // 1400-pixel bar they land at 1148, 1232 and 1318.
-        this.Layout += delegate { btnOut.Left = bar.Width - 252; btnIn.Left = bar.Width - 168; btnFit.Left = bar.Width - 82; };
+        // 1400-pixel bar they land at 1138, 1222 and 1306, 8 pixels apart and from the edge.
+        this.Layout += delegate { btnOut.Left = bar.Width - 262; btnIn.Left = bar.Width - 178; btnFit.Left = bar.Width - 94; };
 
         _wv = new WebView2();
         _wv.Dock = DockStyle.Fill;
@@ -100,6 +101,7 @@ internal class PanViewForm : Form
             }
         };
         this.Activated += delegate { Wake(); }; // 点回窗口=活跃，已休眠则唤醒
+        this.Click += delegate { Wake(); };     // 休眠时浏览器已隐藏，点窗口空白处同样唤醒
         // These handlers run after the zoom handlers added earlier, so one click both zooms and
         // counts as activity.
         btnOut.Click += delegate { Touch(); }; btnIn.Click += delegate { Touch(); }; btnFit.Click += delegate { Touch(); };
@@ -112,13 +114,16 @@ internal class PanViewForm : Form
             if (DateTime.Now - _lastActive < TimeSpan.FromMinutes(10)) return;
             try
             {
+                // Only a hidden browser can be suspended; it is shown again if the page refuses.
+                _wv.Visible = false;
                 if (await _wv.CoreWebView2.TrySuspendAsync())
                 {
                     _suspended = true;
                     this.Text = _baseTitle + "（空闲已休眠，点一下窗口即唤醒）";
                 }
+                else _wv.Visible = true;
             }
-            catch { }
+            catch { _wv.Visible = true; }
         };
         _idleTimer.Start();
         // The timer is stopped and released with the window so no further ticks run.
@@ -129,11 +134,12 @@ internal class PanViewForm : Form
     void Wake()
     {
         Touch();
-        // Only a suspended page is resumed and its title restored; otherwise activation just
-        // refreshes the activity time.
+        // Only a suspended page is shown, resumed and its title restored; otherwise activation
+        // just refreshes the activity time.
         if (!_suspended) return;
         _suspended = false;
         this.Text = _baseTitle;
+        _wv.Visible = true;
         try { if (_wv.CoreWebView2 != null) _wv.CoreWebView2.Resume(); } catch { }
     }
 

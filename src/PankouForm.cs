@@ -25,8 +25,9 @@ class PankouForm : Form
 {
     /// <summary>
     /// Settings file with one value per line, in the order SaveCfg writes them: nav, security code,
-    /// account, Base64 of the UTF-8 password, separate-window flag, rule index, A–D index, site
-    /// index, bet switch. The constructor reads the first eight back.
+    /// account, the password protected by Sec.ProtectString (a file from before holds it as plain
+    /// Base64, which is still read), separate-window flag, rule index, A–D index, site index, bet
+    /// switch. The constructor reads the first eight back.
     /// </summary>
     static readonly string CfgFile = Path.Combine(Cfg.BaseDir, "pankou.cfg");
     /// <summary>
@@ -317,7 +318,7 @@ class PankouForm : Form
                 if (vv.Length > 0 && vv[0] != "") nav = vv[0];
                 if (vv.Length > 1 && vv[1] != "") code = vv[1];
                 if (vv.Length > 2) acc = vv[2];
-                if (vv.Length > 3 && vv[3] != "") pw = Encoding.UTF8.GetString(Convert.FromBase64String(vv[3]));
+                if (vv.Length > 3 && vv[3] != "") pw = Sec.UnprotectString(vv[3]) ?? Encoding.UTF8.GetString(Convert.FromBase64String(vv[3]));
                 if (vv.Length > 4) vis = vv[4] != "0";
                 // Only "1" selects the second rule; any other value keeps index 0.
                 if (vv.Length > 5 && vv[5] == "1") pr = 1;
@@ -562,6 +563,8 @@ class PankouForm : Form
             else if (_autoInfo.Checked && PkHub.LoggedIn) Run(DoInfo, false);
         };
         _timer.Start();
+        // The timer is stopped and released with the window so no further ticks run.
+        FormClosed += delegate { _timer.Stop(); _timer.Dispose(); };
 
         RefreshAccts();
         // The form can be opened while PkHub already holds accounts, so the title, account box and
@@ -790,6 +793,10 @@ class PankouForm : Form
         // Can be called from workers, so it re-posts itself to the UI thread.
         if (InvokeRequired) { BeginInvoke(new Action(RefreshAccts)); return; }
         _tabAccts.SuspendLayout();
+        // The old buttons and the font they share are released, not just removed.
+        Font oldFont = _tabAccts.Controls.Count > 0 ? _tabAccts.Controls[0].Font : null;
+        for (int i = _tabAccts.Controls.Count - 1; i >= 0; i--) _tabAccts.Controls[i].Dispose();
+        if (oldFont != null) oldFont.Dispose();
         _tabAccts.Controls.Clear();
         var f = new Font("Microsoft YaHei UI", 8F, FontStyle.Bold);
         foreach (string a in PkHub.AccountList())
@@ -822,17 +829,16 @@ class PankouForm : Form
     void DoLogin()
     {
         // 路线列表回 UI 线程读取
-        string route = null, routeErr = null;
-        // The route is read on the UI thread. The exception is captured, so the worker throws the
-        // message itself.
+        string route = null, routeErr = null, acc = null, pw = null, mfa = null, nav = null, code = null;
+        // The route and the boxes are read on the UI thread. The exception is captured, so the
+        // worker throws the message itself. The password is not trimmed; the other boxes are.
         Invoke(new Action(delegate
         {
+            acc = _acc.Text.Trim(); pw = _pw.Text; mfa = _mfa.Text.Trim(); nav = _nav.Text.Trim(); code = _code.Text.Trim();
             try { route = SelectedRoute(); }
             catch (Exception e) { routeErr = e.Message; }
         }));
         if (route == null) throw new Exception(routeErr ?? "请先「开始识别」获取路线");
-        // The password is not trimmed; the account and second-factor code are.
-        string acc = _acc.Text.Trim(), pw = _pw.Text, mfa = _mfa.Text.Trim();
         if (acc == "" || pw == "") throw new Exception("请输入会员账号和密码");
         // The result is "OK", a string starting "MFA:", or another string whose first four
         // characters are a prefix. Only the text after the prefix is shown.
@@ -844,7 +850,7 @@ class PankouForm : Form
             PkHub.SetLogin(_pk, "站点" + (_siteIdx + 1));
             var ex = PkHub.EntryOf(PkHub.ActiveAccount);
             // Keeps the password, nav and code on the hub entry for this account.
-            if (ex != null) { ex.Pw = pw; ex.Nav = _nav.Text.Trim(); ex.Code = _code.Text.Trim(); }
+            if (ex != null) { ex.Pw = pw; ex.Nav = nav; ex.Code = code; }
             // The hub key may differ from the typed account when that name is already online; the
             // status line notes this.
             string dispKey = PkHub.ActiveAccount;
@@ -918,9 +924,9 @@ class PankouForm : Form
         active.OpenCnt = oCnt; active.OpenBet = oBet; active.InfoTime = DateTime.Now;
         BeginInvoke(new Action(delegate
         {
-            // The account label reads PkHub.Account when the UI runs, so it reflects any account
-            // switch since the fetch.
-            _iv[0].Text = PkHub.Account ?? "-";
+            // The account label names the captured entry, so it always matches the figures beside
+            // it.
+            _iv[0].Text = active.Account ?? "-";
             _iv[1].Text = bal;
             _iv[2].Text = tPnl;
             _iv[2].ForeColor = PnlColor(tPnl);
@@ -1302,7 +1308,7 @@ class PankouForm : Form
         {
             // The line order here is the order the constructor reads back. Any new value must be
             // appended at the end to keep older files readable.
-            File.WriteAllLines(CfgFile, new string[] { _nav.Text.Trim(), _code.Text.Trim(), _acc.Text.Trim(), _pw.Text == "" ? "" : Convert.ToBase64String(Encoding.UTF8.GetBytes(_pw.Text)), _ckPanWin.Checked ? "1" : "0", _cbRule.SelectedIndex.ToString(), _cbPan.SelectedIndex.ToString(), _siteIdx.ToString(), _ckAllowBet.Checked ? "1" : "0" });
+            File.WriteAllLines(CfgFile, new string[] { _nav.Text.Trim(), _code.Text.Trim(), _acc.Text.Trim(), _pw.Text == "" ? "" : (Sec.ProtectString(_pw.Text) ?? ""), _ckPanWin.Checked ? "1" : "0", _cbRule.SelectedIndex.ToString(), _cbPan.SelectedIndex.ToString(), _siteIdx.ToString(), _ckAllowBet.Checked ? "1" : "0" });
         }
         catch { }
     }

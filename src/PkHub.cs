@@ -3,9 +3,10 @@
  * case-insensitively, and marks one of them as active; the static properties read through to that
  * active entry. SetLogin adds an entry and makes it active, and Logout removes one and falls back
  * to any remaining key. Background work runs on thread-pool tasks and a timer, and an Interlocked
- * flag lets only one summary refresh, one timeout failover and one watchdog round run at a time.
- * Both the watchdog and NoteBetTimeout lead into Relogin, which retries the saved route first and
- * then the fastest resolved route, and reports its progress through ReloginNote.
+ * flag lets only one summary refresh, one timeout failover and one watchdog round run at a time;
+ * the session table is only touched under its lock. Both the watchdog and NoteBetTimeout lead,
+ * one at a time, into Relogin, which retries the saved route first and then the fastest resolved
+ * route, and reports its progress through ReloginNote.
  */
 using System;
 using System.Collections.Generic;
@@ -57,7 +58,7 @@ internal static class PkHub
     /// <summary>
     /// Null when no account is active or when the active key has been removed.
     /// </summary>
-    public static PkEntry Active => ActiveAccount != null && Sessions.TryGetValue(ActiveAccount, out PkEntry e) ? e : null;
+    public static PkEntry Active { get { lock (Sessions) return ActiveAccount != null && Sessions.TryGetValue(ActiveAccount, out PkEntry e) ? e : null; } }
     public static PkSession Session => Active?.Session;
     public static string Account   => Active?.Account;
     public static string Route     => Active?.Route;
@@ -83,27 +84,32 @@ internal static class PkHub
     public static void SetLogin(PkSession pk, string siteTag)
     {
         string acc = pk.Account;
-        // Example: "abc" is stored from site A and now logs in from site B, which gives the key
-        // "abc·B". If that key is held by an entry from another site, the loop tries "abc·B_2",
-        // "abc·B_3" and so on. When the site is the same, or either site is null, the old entry
-        // under the key is overwritten.
-        if (Sessions.TryGetValue(acc, out PkEntry old) && old != null && old.Site != null && siteTag != null && old.Site != siteTag)
-        {   // 同账号且旧会话来自不同盘口——另存为独立会话，显示名改成"账号·盘口"
-            acc = pk.Account + "·" + siteTag; int i = 2;
-            while (Sessions.TryGetValue(acc, out PkEntry x2) && x2 != null && x2.Site != siteTag) acc = pk.Account + "·" + siteTag + "_" + (i++);
+        // The table is shared with the watchdog and failover tasks, so every read and write of it
+        // holds its lock.
+        lock (Sessions)
+        {
+            // Example: "abc" is stored from site A and now logs in from site B, which gives the key
+            // "abc·B". If that key is held by an entry from another site, the loop tries "abc·B_2",
+            // "abc·B_3" and so on. When the site is the same, or either site is null, the old entry
+            // under the key is overwritten.
+            if (Sessions.TryGetValue(acc, out PkEntry old) && old != null && old.Site != null && siteTag != null && old.Site != siteTag)
+            {   // 同账号且旧会话来自不同盘口——另存为独立会话，显示名改成"账号·盘口"
+                acc = pk.Account + "·" + siteTag; int i = 2;
+                while (Sessions.TryGetValue(acc, out PkEntry x2) && x2 != null && x2.Site != siteTag) acc = pk.Account + "·" + siteTag + "_" + (i++);
+            }
+            // The new entry has no Pw, Nav or Code, so the watchdog and timeout failover skip it
+            // until those are filled in.
+            Sessions[acc] = new PkEntry { Session = pk, Account = acc, LoginName = pk.Account, Site = siteTag, Route = pk.Route, LoginTime = DateTime.Now };
+            ActiveAccount = acc;
+            MainForm.PushPkInfoToWeb(Sessions[acc]);
         }
-        // The new entry has no Pw, Nav or Code, so the watchdog and timeout failover skip it until
-        // those are filled in.
-        Sessions[acc] = new PkEntry { Session = pk, Account = acc, LoginName = pk.Account, Site = siteTag, Route = pk.Route, LoginTime = DateTime.Now };
-        ActiveAccount = acc;
-        MainForm.PushPkInfoToWeb(Sessions[acc]);
     }
 
     /// <summary>切换当前会话（按账号）</summary>
-    public static void SetActive(string acc) { if (acc != null && Sessions.ContainsKey(acc)) ActiveAccount = acc; }
+    public static void SetActive(string acc) { lock (Sessions) if (acc != null && Sessions.ContainsKey(acc)) ActiveAccount = acc; }
 
     /// <summary>按账号取会话条目（不指定则用当前会话）</summary>
-    public static PkEntry EntryOf(string acc) { if (string.IsNullOrEmpty(acc)) return Active; return Sessions.TryGetValue(acc, out PkEntry e) ? e : null; }
+    public static PkEntry EntryOf(string acc) { if (string.IsNullOrEmpty(acc)) return Active; lock (Sessions) return Sessions.TryGetValue(acc, out PkEntry e) ? e : null; }
 
     static int _entryRefBusy;
     public static void RefreshEntry(PkEntry en)
@@ -128,17 +134,20 @@ internal static class PkHub
     public static void Logout(string acc)
     {
         if (acc == null) return;
-        Sessions.Remove(acc);
-        if (ActiveAccount == acc)
+        lock (Sessions)
         {
-            ActiveAccount = null;
-            // Picks whichever key the dictionary enumerates first, not any particular account.
-            foreach (string k in Sessions.Keys) { ActiveAccount = k; break; }
+            Sessions.Remove(acc);
+            if (ActiveAccount == acc)
+            {
+                ActiveAccount = null;
+                // Picks whichever key the dictionary enumerates first, not any particular account.
+                foreach (string k in Sessions.Keys) { ActiveAccount = k; break; }
+            }
         }
     }
 
     /// <summary>当前已登录的会员账号列表</summary>
-    public static string[] AccountList() { string[] r = new string[Sessions.Count]; Sessions.Keys.CopyTo(r, 0); return r; }
+    public static string[] AccountList() { lock (Sessions) { string[] r = new string[Sessions.Count]; Sessions.Keys.CopyTo(r, 0); return r; } }
 
     static Timer _wdog;
     static int  _wdogBusy; // 0 空闲 1 正在处理本轮
@@ -179,17 +188,17 @@ internal static class PkHub
                 // the first candidate wins a tie.
                 foreach (var r in cands) { int sp = probe.SpeedTest(r); if (sp >= 0 && sp < bestSp) { bestSp = sp; best = r; } }
                 // A successful fallback replaces the entry under the same key with a fresh session
-                // that carries over the credentials, Site, Nav and Code. The summary fields start
-                // again at "-", and any caller still holding the old entry object is no longer
-                // holding the stored one.
-                if (best != null) { PkSession np = new PkSession(); res = np.Login(best, loginName, e.Pw, ""); if (res == "OK") Sessions[acc] = new PkEntry { Session = np, Account = acc, LoginName = loginName, Site = e.Site, Route = best, LoginTime = DateTime.Now, Pw = e.Pw, Nav = e.Nav, Code = e.Code }; }
+                // that carries over the credentials, Site, Nav and Code, unless the account was
+                // logged out meanwhile. The summary fields start again at "-", and any caller still
+                // holding the old entry object is no longer holding the stored one.
+                if (best != null) { PkSession np = new PkSession(); res = np.Login(best, loginName, e.Pw, ""); if (res == "OK") lock (Sessions) if (Sessions.ContainsKey(acc)) Sessions[acc] = new PkEntry { Session = np, Account = acc, LoginName = loginName, Site = e.Site, Route = best, LoginTime = DateTime.Now, Pw = e.Pw, Nav = e.Nav, Code = e.Code }; }
                 else res = "ERR:所有会员路线均不可达";
             }
             catch (Exception ex) { res = "ERR:" + ex.Message.Split('\n')[0]; }
         }
-        // Looks the entry up again because the fallback may have replaced it, then refreshes its
-        // summary and resets the timeout streak on the stored entry.
-        if (res == "OK") { try { PkEntry en = EntryOf(acc); en.Session.GetSummary(out string b, out int tc, out string tb, out string tp, out int oc, out string ob); en.Balance = b; en.TodayCnt = tc; en.TodayBet = tb; en.TodayPnl = tp; en.OpenCnt = oc; en.OpenBet = ob; en.InfoTime = DateTime.Now; en.BetTimeoutStreak = 0; } catch { } }
+        // Looks the entry up again because the fallback may have replaced it, then resets the
+        // timeout streak on the stored entry and refreshes its summary.
+        if (res == "OK") { try { PkEntry en = EntryOf(acc); en.BetTimeoutStreak = 0; en.Session.GetSummary(out string b, out int tc, out string tb, out string tp, out int oc, out string ob); en.Balance = b; en.TodayCnt = tc; en.TodayBet = tb; en.TodayPnl = tp; en.OpenCnt = oc; en.OpenBet = ob; en.InfoTime = DateTime.Now; } catch { } }
         // Covers a Login call that returned null.
         return res ?? "ERR:未知原因";
     }
@@ -208,12 +217,13 @@ internal static class PkHub
         if (Interlocked.Exchange(ref _betFailoverBusy, 1) != 0) return;
         Task.Run(delegate
         {
-            try { SetNote(acc + " 下注连续超时，正在自动换线重登…"); string r = Relogin(acc, e); if (r == "OK") SetNote(acc + " 已自动换线重登（" + (EntryOf(acc) != null ? EntryOf(acc).Route : "") + "）"); else SetNote(acc + " 自动换线重登失败：" + (r.StartsWith("ERR:") ? r.Substring(4) : r)); } catch { }
+            try { SetNote(acc + " 下注连续超时，正在自动换线重登…"); string r; lock (_reloginLock) r = Relogin(acc, e); if (r == "OK") SetNote(acc + " 已自动换线重登（" + (EntryOf(acc) != null ? EntryOf(acc).Route : "") + "）"); else SetNote(acc + " 自动换线重登失败：" + (r.StartsWith("ERR:") ? r.Substring(4) : r)); } catch { }
             finally { Interlocked.Exchange(ref _betFailoverBusy, 0); }
         });
     }
     public static void ClearBetTimeout(string acc) { PkEntry e = EntryOf(acc); if (e != null) e.BetTimeoutStreak = 0; }
     static int _betFailoverBusy;
+    static readonly object _reloginLock = new object(); // 巡检与超时换线的重登一次只走一个
 
     /// <summary>启动 45 秒后起每分钟巡检一次：探测会话是否失效——失效则自动重登回来。</summary>
     static void WdogTick()
@@ -237,8 +247,8 @@ internal static class PkHub
                     SetNote(acc + " 掉线，正在自动重新登录…");
                     // Relogins run one after another within the round, so one slow account delays
                     // the checks on the rest.
-                    string r = Relogin(acc, e);
-                    if (r == "OK") SetNote(acc + " 已自动重新登录（" + EntryOf(acc).Route + "）");
+                    string r; lock (_reloginLock) r = Relogin(acc, e);
+                    if (r == "OK") SetNote(acc + " 已自动重新登录（" + EntryOf(acc)?.Route + "）");
                     else { string sb = (r).StartsWith("ERR:") ? r.Substring(4) : r; SetNote(acc + " 自动重登失败：" + sb + "（将在下一轮继续重试，或请手动登录）"); }
                 }
             }

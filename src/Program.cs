@@ -138,7 +138,7 @@ internal static class Program
             if (!string.IsNullOrEmpty(ver)) FixedRuntimeDir = bundledRT;
             // Grants inherited read-and-execute rights on the bundled folder to the two listed
             // SIDs, waiting up to 20 seconds per call and ignoring any failure.
-            if (FixedRuntimeDir != null) { try { foreach (string __sid in new string[]{"*S-1-15-2-2","*S-1-15-2-1"}) { var __ci = new System.Diagnostics.ProcessStartInfo("icacls", "\"" + bundledRT + "\" /grant \"" + __sid + "\":(OI)(CI)(RX)"){CreateNoWindow=true,UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true}; System.Diagnostics.Process.Start(__ci).WaitForExit(20000); } } catch { } }
+            if (FixedRuntimeDir != null) { try { foreach (string __sid in new string[]{"*S-1-15-2-2","*S-1-15-2-1"}) { var __ci = new System.Diagnostics.ProcessStartInfo("icacls", "\"" + bundledRT + "\" /grant \"" + __sid + "\":(OI)(CI)(RX)"){CreateNoWindow=true,UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true}; using (var __p = System.Diagnostics.Process.Start(__ci)) __p.WaitForExit(20000); } } catch { } }
         }
         if (string.IsNullOrEmpty(ver))
         {

@@ -37,8 +37,12 @@ static class Updater {
     /// <summary>
     /// Failures are swallowed, so a rollback still proceeds if the pin cannot be written.
     /// </summary>
-    static void WritePin(string v) { try { File.WriteAllText(PinFile, v); File.SetAttributes(PinFile, File.GetAttributes(PinFile) | FileAttributes.Hidden); } catch { } }
+    static void WritePin(string v) { try { if (File.Exists(PinFile)) File.SetAttributes(PinFile, FileAttributes.Normal); File.WriteAllText(PinFile, v); File.SetAttributes(PinFile, File.GetAttributes(PinFile) | FileAttributes.Hidden); } catch { } }
     static void DeletePin() { try { if (File.Exists(PinFile)) File.Delete(PinFile); } catch { } }
+    /// <summary>
+    /// Ordinal compare after each digit run is padded to ten places, so P1.10.0 ranks above P1.9.7.
+    /// </summary>
+    static int VerCmp(string a, string b) { return string.CompareOrdinal(Regex.Replace(a, "\\d+", m => m.Value.PadLeft(10, '0')), Regex.Replace(b, "\\d+", m => m.Value.PadLeft(10, '0'))); }
 
     // 启动时静默检查；有新版且校验通过就弹窗询问是否更新
     public static void CheckAsync() { CheckAsync(false); }
@@ -78,13 +82,13 @@ static class Updater {
                 // case-insensitively; relative URLs, http and other hosts are refused.
                 Uri updateUri; if (!Uri.TryCreate(url, UriKind.Absolute, out updateUri) || updateUri.Scheme != "https" || !string.Equals(updateUri.Host, "updates.example", StringComparison.OrdinalIgnoreCase)) { if (manual) MessageBox.Show("更新地址不在官方域名白名单内，已拒绝更新。", "极光PC28合集系统 · 检查更新", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 string pin = ReadPin();
-                // Versions compare as ordinal strings: with a pin of 2.1, an online 2.1 or 2.0 is
-                // skipped while 2.2 passes on.
-                if (pin != null && string.CompareOrdinal(ver, pin) <= 0) { if (manual) MessageBox.Show("本机已回滚并钉住版本（线上 " + ver + " 已跳过）。\n发布更新版本后会再次提示；如想立即跟随线上版，删除 " + PinFile + " 即可。", "极光PC28合集系统 · 检查更新", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+                // Versions compare through VerCmp: with a pin of 2.1, an online 2.1 or 2.0 is
+                // skipped while 2.2 and 2.10 pass on.
+                if (pin != null && VerCmp(ver, pin) <= 0) { if (manual) MessageBox.Show("本机已回滚并钉住版本（线上 " + ver + " 已跳过）。\n发布更新版本后会再次提示；如想立即跟随线上版，删除 " + PinFile + " 即可。", "极光PC28合集系统 · 检查更新", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 // A newer online version ends the hold, so normal updating resumes from here.
                 if (pin != null) DeletePin();   // 线上已出比钉版本更新的 → 取消钉住恢复正常更新
                 // An online version equal to the running one counts as up to date.
-                if (string.CompareOrdinal(ver, Cfg.Ver) <= 0) { if (manual) MessageBox.Show("当前已是最新版本（" + Cfg.Ver + "）。", "极光PC28合集系统 · 检查更新", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+                if (VerCmp(ver, Cfg.Ver) <= 0) { if (manual) MessageBox.Show("当前已是最新版本（" + Cfg.Ver + "）。", "极光PC28合集系统 · 检查更新", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 DialogResult rb = MessageBox.Show("发现新版本 " + ver + "（当前 " + Cfg.Ver + "）。\n是否现在更新？\n更新会自动下载最新版并重启软件，面板设置不受影响。", "极光PC28合集系统 · 在线更新", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
                 if (rb != DialogResult.Yes) return;
                 // DownloadAndApply catches its own errors, so the catch below mostly sees network
@@ -211,7 +215,7 @@ static class Updater {
                 // in use; a write failure falls to the outer catch.
                 File.WriteAllBytes(newExe, data);
                 // 先把当前 exe 备份一份（安全网，万一替换失败能 copy 回来）
-                try { File.Copy(exePath, bakExe, true); File.SetAttributes(bakExe, File.GetAttributes(bakExe) | FileAttributes.Hidden); } catch { }
+                try { if (File.Exists(bakExe)) File.SetAttributes(bakExe, FileAttributes.Normal); File.Copy(exePath, bakExe, true); File.SetAttributes(bakExe, File.GetAttributes(bakExe) | FileAttributes.Hidden); } catch { }
                 // 写 bat：等本进程退出→替换→失败则从备份恢复→重启
                 string batPath = Path.Combine(Path.GetTempPath(), "aurora-pc28-update.cmd");
                 // The script pings localhost to pause, moves the new file over the executable,

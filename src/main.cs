@@ -171,8 +171,9 @@ internal static class UiFix
                 if (d.IsHandleCreated) SetWindowTheme(d.Handle, " ", " ");
                 else d.HandleCreated += delegate { SetWindowTheme(d.Handle, " ", " "); };
             }
-            // Recurses so that inputs nested in panels and group boxes are fixed too.
-            if (c.HasChildren) FixBorders(c);
+            // Recurses so that inputs nested in panels and group boxes are fixed too; an up-down's
+            // own inner edit box is left as it is.
+            if (c.HasChildren && !(c is NumericUpDown)) FixBorders(c);
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -126,6 +127,13 @@ public class PankouTests : IClassFixture<SiteFixture>, IDisposable
         Login(f, "demo01", "pass123");
         Assert.Equal("demo01", PkHub.ActiveAccount);
         Assert.Equal("pass123", PkHub.Active.Pw);
+        // The saved password is protected, not plain Base64; a new window reads it back, and reads
+        // a file from before (plain Base64) as well.
+        string cfg = Path.Combine(Cfg.BaseDir, "pankou.cfg"), plain = Convert.ToBase64String(Encoding.UTF8.GetBytes("pass123"));
+        Assert.NotEqual(plain, File.ReadAllLines(cfg)[3]);
+        Assert.Equal("pass123", Kit.Get<TextBox>(Open(), "_pw").Text);
+        File.WriteAllLines(cfg, new[] { "", "", "demo01", plain });
+        Assert.Equal("pass123", Kit.Get<TextBox>(Open(), "_pw").Text);
         Assert.Equal("10000.00", Kit.Get<Label[]>(f, "_iv")[1].Text);
         Assert.Equal(new[] { "demo01" }, Kit.Get<FlowLayoutPanel>(f, "_tabAccts").Controls.Cast<Control>().Select(c => c.Text));
 
@@ -151,6 +159,12 @@ public class PankouTests : IClassFixture<SiteFixture>, IDisposable
         Kit.Click(f, "退出当前账号");
         Assert.Equal("demo03", PkHub.ActiveAccount);
         Assert.Contains("当前：demo03", f.Text);
+
+        // Closing the window with an account still logged in stops its 15-second tick.
+        var timer = Kit.Get<Timer>(f, "_timer");
+        timer.Start();
+        f.Close();
+        Assert.False(timer.Enabled);
     }
 
     [Fact]
@@ -219,6 +233,15 @@ public class PankouTests : IClassFixture<SiteFixture>, IDisposable
         Assert.Contains(PkHub.Route + "/Home/Index", wv.Text);
         Assert.Contains("加载成功 200", wv.Text);
         Assert.False(wv.CoreWebView2.Settings.AreDevToolsEnabled);
+
+        // Ten idle minutes hide and suspend the page (a visible one cannot be); a click wakes it.
+        Kit.Set(pv, "_lastActive", DateTime.Now.AddMinutes(-11));
+        Kit.Call(Kit.Get<Timer>(pv, "_idleTimer"), "OnTick", EventArgs.Empty);
+        Kit.Until(() => pv.Text.Contains("空闲已休眠"), 5000, "suspend");
+        Assert.False(wv.Visible);
+        Kit.Call(pv, "OnClick", EventArgs.Empty);
+        Assert.True(wv.Visible);
+        Assert.DoesNotContain("休眠", pv.Text);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
@@ -81,9 +82,14 @@ public class StartupRulesTests
             var b = new Button { Left = 100, Top = 15, Width = 100 };   // same row (within 10 px), overlapping
             var c = new Button { Left = 20, Top = 40, Width = 50 };     // next row, untouched
             var t = new TextBox { Left = 10, Top = 70 };
-            f.Controls.AddRange(new Control[] { a, b, c, t });
+            var n = new NumericUpDown { Left = 120, Top = 70, Width = 60 };
+            f.Controls.AddRange(new Control[] { a, b, c, t, n });
+            var inner = n.Controls.OfType<TextBox>().Single();
+            var innerBorder = inner.BorderStyle;
             UiFix.Apply(f);
             Assert.Equal(BorderStyle.FixedSingle, t.BorderStyle);
+            Assert.Equal(BorderStyle.FixedSingle, n.BorderStyle);
+            Assert.Equal(innerBorder, inner.BorderStyle);   // the up-down's own edit box keeps its border
             f.Show();
             Assert.Equal(114, b.Left);
             Assert.Equal(82, b.Width);     // narrowed to stay inside the 200 px client area

@@ -22,7 +22,7 @@ def packages():
         if not m: continue
         with open(os.path.join(DIR, name), "rb") as f: sha = hashlib.sha256(f.read()).hexdigest()
         out.append({"version": m.group(1), "url": "https://updates.example/update/" + name, "sha256": sha, "sig": ""})
-    return sorted(out, key=lambda e: e["version"])
+    return sorted(out, key=lambda e: re.sub(r"\d+", lambda d: d.group(0).zfill(10), e["version"]))   # P1.10.0 after P1.9.8
 
 
 class Updates(BaseHTTPRequestHandler):

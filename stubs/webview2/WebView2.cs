@@ -5,8 +5,9 @@
  * script engine: Navigate raises NavigationStarting and NavigationCompleted, a mapped virtual host
  * succeeds when the file exists under its folder, any other http(s) address is requested with the
  * cookies of the CookieManager and succeeds on a 2xx answer. The control paints the address and
- * the outcome as plain text. SimulateWebMessage and PostedMessages are not part of the real API:
- * only tests and tries call them.
+ * the outcome as plain text. As in the real control, TrySuspendAsync throws while the control is
+ * visible. SimulateWebMessage and PostedMessages are not part of the real API: only tests and
+ * tries call them.
  */
 using System;
 using System.Collections.Generic;
@@ -161,7 +162,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public void PostWebMessageAsJson(string webMessageAsJson) { lock (_posted) _posted.Add(webMessageAsJson); }
         public Task<string> ExecuteScriptAsync(string javaScript) { return Task.FromResult("null"); }
-        public Task<bool> TrySuspendAsync() { return Task.FromResult(true); }
+        public Task<bool> TrySuspendAsync() { if (_host.Visible) throw new InvalidOperationException("A visible WebView cannot be suspended."); return Task.FromResult(true); }
         public void Resume() { }
         public void Reload() { Navigate(Source); }
 
