@@ -26,7 +26,7 @@ internal class AccountForm : Form
     public AccountForm(string currentKey)
     {
         if (AppIcon.Value != null) Icon = AppIcon.Value;
-        Text = "极光PC28合集系统 P1.9.7 — 账号登录"; Width = 500; Height = 352;
+        Text = "极光PC28合集系统 " + Program.VERSION + " — 账号登录"; Width = 500; Height = 352;
         StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false; MinimizeBox = false;
 

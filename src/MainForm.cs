@@ -149,7 +149,7 @@ class MainForm : Form
         // Accepts either a space or a 'T' between date and time and keeps only the date and HH:mm,
         // dropping seconds. Example: "yyyy-MM-dd HH:mm:ss" becomes "yyyy-MM-ddTHH:mm". Any other
         // shape returns "", which the history handler rejects.
-        Match m = System.Text.RegularExpressions.Regex.Match((s ?? "").Trim().Replace('T', ' '), @"^(\d{4}-\d{2}-\d{2}) (\d{2}:\d{2})");
+        Match m = Regex.Match((s ?? "").Trim().Replace('T', ' '), @"^(\d{4}-\d{2}-\d{2}) (\d{2}:\d{2})");
         return m.Success ? m.Groups[1].Value + "T" + m.Groups[2].Value : "";
     }
 
@@ -254,7 +254,7 @@ class MainForm : Form
             string[] ks = AuthSession.Key.Split('-');
             acct = ks.Length >= 3 ? ("密钥-" + ks[2]) : "密钥直登";
         }
-        _titleBase = "极光PC28合集系统 P1.9.7 · 用户:" + (acct ?? "-") + " · 到期时间:" + Program.BjTime(expTs).ToString("yyyy-MM-dd HH:mm:ss");
+        _titleBase = "极光PC28合集系统 " + Program.VERSION + " · 用户:" + (acct ?? "-") + " · 到期时间:" + Program.BjTime(expTs).ToString("yyyy-MM-dd HH:mm:ss");
         Text = _titleBase;
         Width = 1440; Height = 900;
         StartPosition = FormStartPosition.CenterScreen;
@@ -308,7 +308,7 @@ class MainForm : Form
 
     // 唤起：点左上角关闭按钮设最小化，随即缩到托盘（窗口本体不销毁，WebView2 保留，重新打开瞬间恢复）；
     // 托盘气泡提示只在第一次出，以后静默
-    protected override void OnResize(System.EventArgs e)
+    protected override void OnResize(EventArgs e)
     {
         base.OnResize(e);
         // Acts only when the close handler asked for it; the flag is reset at once so a later
@@ -450,7 +450,7 @@ class MainForm : Form
         catch { }
     }
 
-    async void OnLoad(object sender, System.EventArgs e)
+    async void OnLoad(object sender, EventArgs e)
     {
         string logPath = Path.Combine(Cfg.BaseDir, "log.txt");
         try   // 启动时 log.txt 超 2MB 截断保留尾部，避免长跑膨胀
@@ -521,7 +521,7 @@ class MainForm : Form
             };
             // The query string only changes the URL; the mapping still serves index.html from
             // _appDir.
-            _wv.CoreWebView2.Navigate("https://jnd28app.local/index.html?v=20260915-1013");
+            _wv.CoreWebView2.Navigate("https://jnd28app.local/index.html?v=" + Program.BUILD);
             log("navigate called");
 
             // 自动检查更新
@@ -565,8 +565,8 @@ class MainForm : Form
         Match mBuild = PkBuildRe.Match(msg);
         if (mBuild.Success)
         {
-            // Echoes the request id with the build string compiled into this handler.
-            try { _wv.CoreWebView2.PostWebMessageAsJson("{\"__pkBuild\":" + mBuild.Groups[1].Value + ",\"build\":\"20260915-1013\"}"); }
+            // Echoes the request id with the program's build string.
+            try { _wv.CoreWebView2.PostWebMessageAsJson("{\"__pkBuild\":" + mBuild.Groups[1].Value + ",\"build\":\"" + Program.BUILD + "\"}"); }
             catch { }
             return;
         }
@@ -616,8 +616,7 @@ class MainForm : Form
             string acct = mAc.Success ? mAc.Groups[1].Value : "";
             PkEntry enF = acct != "" ? PkHub.EntryOf(acct) : PkHub.Active;
             StringBuilder accA = new StringBuilder();
-            string[] acctsF = PkHub.AccountList();
-            foreach (string a in acctsF) { if (accA.Length>0) accA.Append(','); accA.Append(JsonStr(a)); }
+            foreach (string a in PkHub.AccountList()) { if (accA.Length>0) accA.Append(','); accA.Append(JsonStr(a)); }
             string acctsJsonF = accA.ToString();
             if (enF == null) { try { _wv.CoreWebView2.PostWebMessageAsJson("{\"__pkInfo\":" + fid + ",\"loggedIn\":false,\"accounts\":[" + acctsJsonF + "]}"); } catch { } }
             else if (!bgForce && enF.InfoTime != DateTime.MinValue && (DateTime.Now - enF.InfoTime).TotalSeconds < 8)
@@ -742,8 +741,7 @@ class MainForm : Form
         {
             int iidS = int.Parse(mS.Groups[1].Value);
             StringBuilder accS = new StringBuilder();
-            string[] aList = PkHub.AccountList();
-            foreach (string a in aList) { if (accS.Length>0) accS.Append(','); accS.Append(JsonStr(a)); }
+            foreach (string a in PkHub.AccountList()) { if (accS.Length>0) accS.Append(','); accS.Append(JsonStr(a)); }
             // Reports PkHub's global login state and active account along with the full account
             // list.
             string stateBody = "{\"__pkState\":" + iidS + ",\"loggedIn\":" + (PkHub.LoggedIn ? "true" : "false")
@@ -941,11 +939,11 @@ class MainForm : Form
                 form.Add("table_page", page.ToString());
                 using (System.Net.Http.FormUrlEncodedContent content = new System.Net.Http.FormUrlEncodedContent(form))
                 {
-                    var _resp = await _http.PostAsync(Environment.GetEnvironmentVariable("JND28_HISTORY_URL") ?? EXT_SOURCE, content);
+                    var resp = await _http.PostAsync(Environment.GetEnvironmentVariable("JND28_HISTORY_URL") ?? EXT_SOURCE, content);
                     // A non-success status throws and becomes an ok:false reply with the exception
                     // text.
-                    _resp.EnsureSuccessStatusCode();
-                    string html = await _resp.Content.ReadAsStringAsync();
+                    resp.EnsureSuccessStatusCode();
+                    string html = await resp.Content.ReadAsStringAsync();
                     string json = RowsToJson(html, page);
                     // The id is inserted by replacing RowsToJson's opening brace.
                     body = "{\"__history\":" + id + "," + json.Substring(1);

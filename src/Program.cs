@@ -32,11 +32,11 @@ internal static class Program
         AppDomain.CurrentDomain.UnhandledException += (s,e)=>{ try { Directory.CreateDirectory(Cfg.BaseDir); File.AppendAllText(Path.Combine(Cfg.BaseDir,"crash.log"), DateTime.Now.ToString("s")+"\r\n"+e.ExceptionObject+"\r\n\r\n"); } catch{} };
         try { SetProcessDPIAware(); } catch { }
         // Leftover .bak and .new copies next to the executable are only hidden, never removed.
-        try { foreach (var __p in new string[]{ Application.ExecutablePath + ".bak", Application.ExecutablePath + ".new" }) if (File.Exists(__p)) File.SetAttributes(__p, File.GetAttributes(__p) | FileAttributes.Hidden); } catch { }
+        try { foreach (var path in new string[]{ Application.ExecutablePath + ".bak", Application.ExecutablePath + ".new" }) if (File.Exists(path)) File.SetAttributes(path, File.GetAttributes(path) | FileAttributes.Hidden); } catch { }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // The |= adds protocols to those already enabled instead of replacing them.
-        try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; ServicePointManager.DefaultConnectionLimit = 64; } catch { }
+        try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; ServicePointManager.DefaultConnectionLimit = 64; } catch { }
 
         Assembly asm = Assembly.GetExecutingAssembly();
         // Maps a requested assembly to an embedded resource named "<Name>.dll". Returning null
@@ -138,7 +138,7 @@ internal static class Program
             if (!string.IsNullOrEmpty(ver)) FixedRuntimeDir = bundledRT;
             // Grants inherited read-and-execute rights on the bundled folder to the two listed
             // SIDs, waiting up to 20 seconds per call and ignoring any failure.
-            if (FixedRuntimeDir != null) { try { foreach (string __sid in new string[]{"*S-1-15-2-2","*S-1-15-2-1"}) { var __ci = new System.Diagnostics.ProcessStartInfo("icacls", "\"" + bundledRT + "\" /grant \"" + __sid + "\":(OI)(CI)(RX)"){CreateNoWindow=true,UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true}; using (var __p = System.Diagnostics.Process.Start(__ci)) __p.WaitForExit(20000); } } catch { } }
+            if (FixedRuntimeDir != null) { try { foreach (string sid in new string[]{"*S-1-15-2-2","*S-1-15-2-1"}) { var psi = new System.Diagnostics.ProcessStartInfo("icacls", "\"" + bundledRT + "\" /grant \"" + sid + "\":(OI)(CI)(RX)"){CreateNoWindow=true,UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true}; using (var proc = System.Diagnostics.Process.Start(psi)) proc.WaitForExit(20000); } } catch { } }
         }
         if (string.IsNullOrEmpty(ver))
         {
