@@ -85,7 +85,7 @@ internal class PanViewForm : Form
                 Uri bu = new Uri(pk.Route);
                 // Each matching cookie is copied with the route's host as its domain, and an empty
                 // path becomes the root, before the first navigation so that request carries them.
-                foreach (System.Net.Cookie ck in pk.Cookies.GetCookies(bu))
+                foreach (Cookie ck in pk.Cookies.GetCookies(bu))
                     cm.AddOrUpdateCookie(cm.CreateCookie(ck.Name, ck.Value, bu.Host, ck.Path == "" ? "/" : ck.Path));
                 _wv.CoreWebView2.Navigate(pk.Route + "/Home/Index");
                 _wv.CoreWebView2.NavigationStarting += delegate (object s2, CoreWebView2NavigationStartingEventArgs e2)
@@ -154,7 +154,6 @@ internal class PanViewForm : Form
     {
         if (_wv.CoreWebView2 == null) return;
         // 按内容区宽度自适应缩放（1200为基准宽）
-        double z = _wv.Width / 1200.0;
-        SetZoom(Math.Max(0.3, Math.Min(2.5, z)));
+        SetZoom(_wv.Width / 1200.0);
     }
 }

@@ -306,7 +306,7 @@ class PankouForm : Form
         // Defaults used when the settings file is missing or a line is empty.
         string nav = "nav.example", code = "00000", acc = "", pw = "";
         bool vis = true;
-        int pr = 0, sigp = 0;
+        int ruleIdx = 0, panIdx = 0;
         _siteIdx = 0;
         // Everything is read inside one try. A failure partway, for example a password line that
         // is not Base64, keeps the defaults for the lines after it.
@@ -321,9 +321,9 @@ class PankouForm : Form
                 if (vv.Length > 3 && vv[3] != "") pw = Sec.UnprotectString(vv[3]) ?? Encoding.UTF8.GetString(Convert.FromBase64String(vv[3]));
                 if (vv.Length > 4) vis = vv[4] != "0";
                 // Only "1" selects the second rule; any other value keeps index 0.
-                if (vv.Length > 5 && vv[5] == "1") pr = 1;
-                if (vv.Length > 6) int.TryParse(vv[6], out sigp);
-                if (sigp < 0 || sigp > 3) sigp = 0;
+                if (vv.Length > 5 && vv[5] == "1") ruleIdx = 1;
+                if (vv.Length > 6) int.TryParse(vv[6], out panIdx);
+                if (panIdx < 0 || panIdx > 3) panIdx = 0;
                 if (vv.Length > 7) int.TryParse(vv[7], out _siteIdx);
                 if (_siteIdx < 0 || _siteIdx > 4) _siteIdx = 0;
             }
@@ -420,7 +420,7 @@ class PankouForm : Form
         string[] titles = { "会员账号", "余额", "今日盈亏", "今日投注", "已结注数", "未结注数", "未结金额", "更新时间" };
         var lf = new Font("Microsoft YaHei UI", 8F);
         var vf = new Font("Microsoft YaHei UI", 8F, FontStyle.Bold);
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < _iv.Length; i++)
         {
             // Four columns of 132 px and two rows of 40 px. For example, i = 5 lands at x = 140, y
             // = 62.
@@ -478,17 +478,16 @@ class PankouForm : Form
         _lblOddsSec = MkLabel(root, "实时赔率：", 8, 564, 64);
         _cbRule = new ComboBox { Left = 76, Top = 560, Width = 108, DropDownStyle = ComboBoxStyle.DropDownList };
         _cbRule.Items.AddRange(new object[] { "加拿大2.0", "加拿大网盘" });
-        _cbRule.SelectedIndex = pr;
+        _cbRule.SelectedIndex = ruleIdx;
         MkLabel(root, "盘口：", 192, 564, 42);
         _cbPan = new ComboBox { Left = 236, Top = 560, Width = 62, DropDownStyle = ComboBoxStyle.DropDownList };
         _cbPan.Items.AddRange(new object[] { "A盘", "B盘", "C盘", "D盘" });
-        _cbPan.SelectedIndex = sigp;
-        var tip1 = new Label { Left = 306, Top = 564, Width = 240, ForeColor = Color.Gray,
+        _cbPan.SelectedIndex = panIdx;
+        _tipOdds = new Label { Left = 306, Top = 564, Width = 240, ForeColor = Color.Gray,
             Text = "期望返还含退水，≥100% 为正期望" };
-        _tipOdds = tip1;
         root.Controls.Add(_cbRule);
         root.Controls.Add(_cbPan);
-        root.Controls.Add(tip1);
+        root.Controls.Add(_tipOdds);
         // Changing rule or A–D while logged in calls DoOdds without force. A cached snapshot is
         // re-rendered, and only rebates are fetched again.
         _cbRule.SelectedIndexChanged += delegate { SaveCfg(); if (LoggedIn) Run(DoOdds, false); };
@@ -508,10 +507,9 @@ class PankouForm : Form
         root.Controls.Add(_odds);
 
         _lblReb = MkLabel(root, "退水表：", 8, 704, 64);
-        var tip2 = new Label { Left = 76, Top = 704, Width = 470, ForeColor = Color.Gray,
+        _tipReb = new Label { Left = 76, Top = 704, Width = 470, ForeColor = Color.Gray,
             Text = "盘口原始退水（%），面板按玩法行+所选盘口自动回填" };
-        _tipReb = tip2;
-        root.Controls.Add(tip2);
+        root.Controls.Add(_tipReb);
 
         _rebates = new ListView
         {
@@ -807,7 +805,7 @@ class PankouForm : Form
             var b = new Button
             {
                 Text = a, AutoSize = true, Height = 23, Margin = new Padding(0, 1, 4, 0),
-                FlatStyle = FlatStyle.Flat, Font = f, Cursor = System.Windows.Forms.Cursors.Hand,
+                FlatStyle = FlatStyle.Flat, Font = f, Cursor = Cursors.Hand,
                 BackColor = sel ? Color.FromArgb(5, 122, 85) : Color.FromArgb(226, 232, 240),
                 ForeColor = sel ? Color.White : Color.FromArgb(71, 85, 105)
             };
@@ -816,7 +814,7 @@ class PankouForm : Form
             {
                 // Sets the active account by the button text, then rebuilds the buttons so the
                 // highlight moves, and refreshes that account's info.
-                PkHub.SetActive(((Button)b).Text);
+                PkHub.SetActive(b.Text);
                 Text = "极光PC28合集系统 — 盘口登录（当前：" + PkHub.Account + "）";
                 RefreshAccts();
                 if (LoggedIn) Run(DoInfo, false);
@@ -848,9 +846,9 @@ class PankouForm : Form
             // Registers the logged-in session with PkHub under the label "站点N" for the current
             // slot.
             PkHub.SetLogin(_pk, "站点" + (_siteIdx + 1));
-            var ex = PkHub.EntryOf(PkHub.ActiveAccount);
+            var entry = PkHub.EntryOf(PkHub.ActiveAccount);
             // Keeps the password, nav and code on the hub entry for this account.
-            if (ex != null) { ex.Pw = pw; ex.Nav = nav; ex.Code = code; }
+            if (entry != null) { entry.Pw = pw; entry.Nav = nav; entry.Code = code; }
             // The hub key may differ from the typed account when that name is already online; the
             // status line notes this.
             string dispKey = PkHub.ActiveAccount;
@@ -873,23 +871,21 @@ class PankouForm : Form
         {
             // No exception is thrown here. The user only has to fill the second box and press
             // login again.
-            Action need = new Action(delegate
+            BeginInvoke(new Action(delegate
             {
                 _status.ForeColor = Color.DarkOrange;
                 _status.Text = "信息：需要二次验证码——请填入后重新点登录（" + result.Substring(4) + "）";
-            });
-            BeginInvoke(need);
+            }));
         }
         else
         {
-            Action showErr = new Action(delegate
+            BeginInvoke(new Action(delegate
             {
                 _status.ForeColor = Color.Firebrick;
                 _status.Text = "信息：登录失败——" + result.Substring(4);
                 MessageBox.Show("盘口返回：\n\n" + result.Substring(4) + "\n\n请核对后重试；若提示验证码相关，可直接再点一次「盘口登录」自动重试。",
                     "登录失败 · " + acc, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            });
-            BeginInvoke(showErr);
+            }));
         }
     }
 
@@ -1040,17 +1036,15 @@ class PankouForm : Form
         BeginInvoke(new Action(delegate
         {
             _odds.Items.Clear();
-            string key;
             // Two-sided rows follow TwoSidedOrder, and keys the site did not return are skipped.
-            foreach (string k in TwoSidedOrder)
+            foreach (string key in TwoSidedOrder)
             {
-                key = k;
                 if (mid.ContainsKey(key)) _odds.Items.Add(OddsItem("两面", key, mid[key], rule20, pan, ses));
             }
             // Sum rows in sum order, HZ1 (sum 0) to HZ28 (sum 27).
             for (int s = 1; s <= 28; s++)
             {
-                key = "HZ" + s;
+                string key = "HZ" + s;
                 if (mid.ContainsKey(key)) _odds.Items.Add(OddsItem("和值", key, mid[key], rule20, pan, ses));
             }
             // Each digit-position list is shown as one row using its first value. Its size appears
@@ -1147,13 +1141,13 @@ class PankouForm : Form
         var bar = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(226, 232, 240) };
         _panLbl = new Label { Left = 8, Top = 5, Width = 480, ForeColor = Color.FromArgb(15, 23, 42), Font = new Font("Microsoft YaHei UI", 8.5F, FontStyle.Bold), Text = "盘内查看" };
         var btnOut = new Button { Text = "−", Width = 34, Height = 20, Top = 3, Anchor = AnchorStyles.Top | AnchorStyles.Right, ForeColor = Color.FromArgb(15, 23, 42) };
-        var btnIn2 = new Button { Text = "+", Width = 34, Height = 20, Top = 3, Anchor = AnchorStyles.Top | AnchorStyles.Right, ForeColor = Color.FromArgb(15, 23, 42) };
+        var btnIn = new Button { Text = "+", Width = 34, Height = 20, Top = 3, Anchor = AnchorStyles.Top | AnchorStyles.Right, ForeColor = Color.FromArgb(15, 23, 42) };
         var btnFit = new Button { Text = "适配", Width = 48, Height = 20, Top = 3, Anchor = AnchorStyles.Top | AnchorStyles.Right, ForeColor = Color.FromArgb(15, 23, 42) };
         _btnPanToggle = new Button { Text = "收起盘口 ▸", Width = 86, Height = 20, Top = 3, Anchor = AnchorStyles.Top | AnchorStyles.Right, ForeColor = Color.FromArgb(15, 23, 42) };
-        bar.Controls.Add(_panLbl); bar.Controls.Add(btnOut); bar.Controls.Add(btnIn2); bar.Controls.Add(btnFit); bar.Controls.Add(_btnPanToggle);
+        bar.Controls.Add(_panLbl); bar.Controls.Add(btnOut); bar.Controls.Add(btnIn); bar.Controls.Add(btnFit); bar.Controls.Add(_btnPanToggle);
         // The buttons are placed from the bar's right edge on every layout, so they keep their
         // spacing as the bar resizes.
-        bar.Layout += (s, e) => { btnOut.Left = bar.Width - 260; btnIn2.Left = bar.Width - 220; btnFit.Left = bar.Width - 180; _btnPanToggle.Left = bar.Width - 126; };
+        bar.Layout += (s, e) => { btnOut.Left = bar.Width - 260; btnIn.Left = bar.Width - 220; btnFit.Left = bar.Width - 180; _btnPanToggle.Left = bar.Width - 126; };
 
         var tlp = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, Margin = new Padding(0), Padding = new Padding(0) };
         // A fixed 26 px toolbar row above a page row that takes the rest.
@@ -1173,7 +1167,7 @@ class PankouForm : Form
         Controls.SetChildIndex(_status, Controls.Count - 1);
 
         btnOut.Click += (s, e) => SetEmbedZoom(-0.1);
-        btnIn2.Click += (s, e) => SetEmbedZoom(0.1);
+        btnIn.Click += (s, e) => SetEmbedZoom(0.1);
         btnFit.Click += (s, e) => FitEmbedZoom();
         // The timer acts as a 250 ms delay. Each size change restarts it, so the fit runs once
         // after resizing stops.
@@ -1265,13 +1259,13 @@ class PankouForm : Form
                 "(function(){var w=0;try{w=Math.max(document.body?document.body.scrollWidth:0,document.documentElement?document.documentElement.scrollWidth:0);}catch(e){}" +
                 "try{var fs=window.frames;for(var i=0;i<fs.length;i++){try{var d=fs[i].document;var fw=Math.max(d.body?d.body.scrollWidth:0,d.documentElement.scrollWidth);if(fw>w)w=fw;}catch(e){}}}catch(e){}" +
                 "return (w||1200).toString();})()");
-            double pw;
+            double pageW;
             // The script result is a JSON string, so its quotes are trimmed. Widths under 400 or
             // unparsable text fall back to 1200.
-            if (!double.TryParse(jsw.Trim('"'), out pw) || pw < 400) pw = 1200;
+            if (!double.TryParse(jsw.Trim('"'), out pageW) || pageW < 400) pageW = 1200;
             // Zoom is control width over page width. A 900 px view of a 1200 px page gives 0.75,
             // kept within 0.2 to 2.5.
-            _panWv.ZoomFactor = Math.Max(0.2, Math.Min(2.5, _panWv.Width / pw));
+            _panWv.ZoomFactor = Math.Max(0.2, Math.Min(2.5, _panWv.Width / pageW));
         }
         catch { }
     }

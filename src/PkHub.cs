@@ -95,7 +95,7 @@ internal static class PkHub
             if (Sessions.TryGetValue(acc, out PkEntry old) && old != null && old.Site != null && siteTag != null && old.Site != siteTag)
             {   // 同账号且旧会话来自不同盘口——另存为独立会话，显示名改成"账号·盘口"
                 acc = pk.Account + "·" + siteTag; int i = 2;
-                while (Sessions.TryGetValue(acc, out PkEntry x2) && x2 != null && x2.Site != siteTag) acc = pk.Account + "·" + siteTag + "_" + (i++);
+                while (Sessions.TryGetValue(acc, out PkEntry taken) && taken != null && taken.Site != siteTag) acc = pk.Account + "·" + siteTag + "_" + (i++);
             }
             // The new entry has no Pw, Nav or Code, so the watchdog and timeout failover skip it
             // until those are filled in.
@@ -249,7 +249,7 @@ internal static class PkHub
                     // the checks on the rest.
                     string r; lock (_reloginLock) r = Relogin(acc, e);
                     if (r == "OK") SetNote(acc + " 已自动重新登录（" + EntryOf(acc)?.Route + "）");
-                    else { string sb = (r).StartsWith("ERR:") ? r.Substring(4) : r; SetNote(acc + " 自动重登失败：" + sb + "（将在下一轮继续重试，或请手动登录）"); }
+                    else { string reason = r.StartsWith("ERR:") ? r.Substring(4) : r; SetNote(acc + " 自动重登失败：" + reason + "（将在下一轮继续重试，或请手动登录）"); }
                 }
             }
             catch { }

@@ -225,7 +225,7 @@ static class Updater {
                   "@echo off\r\n" +
                   "ping 127.0.0.1 -n 3 >nul\r\n" +                                  // 等我们退出释放 exe
                   "move /y \"" + newExe + "\" \"" + exePath + "\"\r\n" +
-                  "if exist \"" + exePath + ".new\" (\r\n" +                          // 没移走就 backup
+                  "if exist \"" + newExe + "\" (\r\n" +                          // 没移走就 backup
                   "  copy /y \"" + bakExe + "\" \"" + exePath + "\" >nul\r\n" +
                   "  del \"" + newExe + "\" >nul 2>nul\r\n)\r\n" +
                   "start \"\" \"" + exePath + "\"\r\n" +

@@ -58,12 +58,12 @@ internal static class AppIcon
 // ==========================================================================
 internal static class CloseOpt
 {
-    private static readonly string File_ = Path.Combine(Cfg.BaseDir, "closeopt.txt");
+    private static readonly string OptFile = Path.Combine(Cfg.BaseDir, "closeopt.txt");
     public static string Load() {
         try {
             // Only the two known tokens are accepted after trimming; other content, a missing file
             // or a read error all return the empty string, meaning no remembered choice.
-            if (File.Exists(File_)) { string t = File.ReadAllText(File_).Trim(); if (t == "tray" || t == "exit") return t; }
+            if (File.Exists(OptFile)) { string t = File.ReadAllText(OptFile).Trim(); if (t == "tray" || t == "exit") return t; }
         } catch {}
         return "";
     }
@@ -71,7 +71,7 @@ internal static class CloseOpt
     /// The directory is created first so the very first save can succeed; errors are swallowed, so
     /// after a failed save Load simply returns empty.
     /// </summary>
-    public static void Save(string v) { try { Directory.CreateDirectory(Cfg.BaseDir); File.WriteAllText(File_, v); } catch {} }
+    public static void Save(string v) { try { Directory.CreateDirectory(Cfg.BaseDir); File.WriteAllText(OptFile, v); } catch {} }
 }
 
 // ==========================================================================
