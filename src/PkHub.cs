@@ -84,6 +84,7 @@ internal static class PkHub
     public static void SetLogin(PkSession pk, string siteTag)
     {
         string acc = pk.Account;
+        PkEntry added;
         // The table is shared with the watchdog and failover tasks, so every read and write of it
         // holds its lock.
         lock (Sessions)
@@ -99,10 +100,11 @@ internal static class PkHub
             }
             // The new entry has no Pw, Nav or Code, so the watchdog and timeout failover skip it
             // until those are filled in.
-            Sessions[acc] = new PkEntry { Session = pk, Account = acc, LoginName = pk.Account, Site = siteTag, Route = pk.Route, LoginTime = DateTime.Now };
+            Sessions[acc] = added = new PkEntry { Session = pk, Account = acc, LoginName = pk.Account, Site = siteTag, Route = pk.Route, LoginTime = DateTime.Now };
             ActiveAccount = acc;
-            MainForm.PushPkInfoToWeb(Sessions[acc]);
         }
+        // Pushed after the lock is released, so the page update never runs while holding it.
+        MainForm.PushPkInfoToWeb(added);
     }
 
     /// <summary>切换当前会话（按账号）</summary>
@@ -217,7 +219,7 @@ internal static class PkHub
         if (Interlocked.Exchange(ref _betFailoverBusy, 1) != 0) return;
         Task.Run(delegate
         {
-            try { SetNote(acc + " 下注连续超时，正在自动换线重登…"); string r; lock (_reloginLock) r = Relogin(acc, e); if (r == "OK") SetNote(acc + " 已自动换线重登（" + (EntryOf(acc) != null ? EntryOf(acc).Route : "") + "）"); else SetNote(acc + " 自动换线重登失败：" + (r.StartsWith("ERR:") ? r.Substring(4) : r)); } catch { }
+            try { SetNote(acc + " 下注连续超时，正在自动换线重登…"); string r; lock (_reloginLock) r = Relogin(acc, e); if (r == "OK") SetNote(acc + " 已自动换线重登（" + EntryOf(acc)?.Route + "）"); else SetNote(acc + " 自动换线重登失败：" + (r.StartsWith("ERR:") ? r.Substring(4) : r)); } catch { }
             finally { Interlocked.Exchange(ref _betFailoverBusy, 0); }
         });
     }
